@@ -50,9 +50,9 @@ namespace BelnoTro.Sherlock.Installer
             //special keys for update
             var showUpdateBannerOnNextRun = new Dictionary<string, string>()
             {
-                { SherlockYearSpecificRegistryKeyNames.ShowUpdateBanner, "0" }
+                { SherlockYearSpecificRegistryKeyNames.ShowUpdateBanner, "1" }
             };
-            // The extra value is written as "0", in the same way install writes AcceptedLicense.
+            // The extra value is written as "1" so the banner shows on the next run.
             UpdateRegistryKeys(showUpdateBannerOnNextRun);
 
             //Complete install tasks
