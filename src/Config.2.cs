@@ -254,7 +254,7 @@ namespace BelnoTro.Sherlock
                 // folder falls through to the stable URI.
                 if (Uri.TryCreate(sConfigReleaseLocationURI, UriKind.Absolute, out var releaseUri) && releaseUri.IsFile)
                 {
-                    if (Directory.Exists(sConfigReleaseLocationURI))
+                    if (Directory.Exists(releaseUri.LocalPath))
                     {
                         Logger.Information("Release URI is pointing to a local folder {uri}", sConfigReleaseLocationURI);
                         return sConfigReleaseLocationURI;
@@ -280,7 +280,7 @@ namespace BelnoTro.Sherlock
                 //see if there is an update track appended onto the URI
                 if (!string.IsNullOrWhiteSpace(sConfigsUpdateTrack) && sConfigsUpdateTrack != "Stable")
                 {
-                    builder.Path += "/" + sConfigsUpdateTrack.ToLower();
+                    builder.Path = builder.Path.TrimEnd('/') + "/" + sConfigsUpdateTrack.ToLower();
                 }
                 var finalUri = builder.Uri;
 
@@ -526,9 +526,16 @@ namespace BelnoTro.Sherlock
 
             for (int i = 0; i < processCollection.Length; i++)
             {
-                if (processCollection[i].MainModule.FileVersionInfo.FileMajorPart == NavisVersionNumber)
+                try
                 {
-                    listNavisworksProcesses.Add(processCollection[i]);
+                    if (processCollection[i].MainModule.FileVersionInfo.FileMajorPart == NavisVersionNumber)
+                    {
+                        listNavisworksProcesses.Add(processCollection[i]);
+                    }
+                }
+                catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex is InvalidOperationException)
+                {
+                    // A process that has exited, or whose modules can't be read, is not counted.
                 }
             }
 
@@ -541,21 +548,20 @@ namespace BelnoTro.Sherlock
             var builder = new UriBuilder(uriToCheck);
             // Squirrel release feeds expose a RELEASES file, so a 200 for it marks the URI as
             // usable.
-            builder.Path += @"/RELEASES";
+            builder.Path = builder.Path.TrimEnd('/') + @"/RELEASES";
 
-            // The proxy uses the logged-in user's credentials so authenticating corporate proxies
-            // are passed.
+            // The system proxy uses the logged-in user's credentials so authenticating corporate
+            // proxies are passed.
             var checkReq = (HttpWebRequest)WebRequest.Create(builder.Uri);
-            var proxy = new WebProxy()
-            {
-                UseDefaultCredentials = true
-            };
+            var proxy = WebRequest.GetSystemWebProxy();
+            proxy.Credentials = CredentialCache.DefaultCredentials;
             checkReq.Proxy = proxy;
             try
             {
                 // Non-success status codes throw from GetResponse and end up in the catch,
                 // returning false.
-                return ((HttpWebResponse)checkReq.GetResponse()).StatusCode == HttpStatusCode.OK;
+                using (var response = (HttpWebResponse)checkReq.GetResponse())
+                    return response.StatusCode == HttpStatusCode.OK;
             }
             catch (Exception ex)
             {

@@ -289,7 +289,7 @@ namespace BelnoTro.Sherlock
             // Uri.TryCreate returns false for null, so a missing registry value skips this block.
             if (Uri.TryCreate(releaseLocationFromRegistry, UriKind.Absolute, out var uri) && uri.IsFile)
             {
-                if (Directory.Exists(releaseLocationFromRegistry))
+                if (Directory.Exists(uri.LocalPath))
                 {
                     Logger.Information("Release URI is pointing to a local folder {uri}", releaseLocationFromRegistry);
                     return releaseLocationFromRegistry;
@@ -311,7 +311,7 @@ namespace BelnoTro.Sherlock
             var uriWithUpdateTrack = new UriBuilder(releaseLocationFromRegistry);
             // For example, an UpdateTrack of "Beta" adds a "beta" segment to the path, while
             // "Stable" leaves the base unchanged.
-            if (!string.IsNullOrWhiteSpace(updateTrack) && updateTrack != "Stable") uriWithUpdateTrack.Path += $"/{updateTrack.ToLower()}";
+            if (!string.IsNullOrWhiteSpace(updateTrack) && updateTrack != "Stable") uriWithUpdateTrack.Path = uriWithUpdateTrack.Path.TrimEnd('/') + $"/{updateTrack.ToLower()}";
             var updateTrackReleaseLocation = uriWithUpdateTrack.Uri;
 
             if (CheckForReleasesFile(updateTrackReleaseLocation))
@@ -531,9 +531,16 @@ namespace BelnoTro.Sherlock
 
             for (var i = 0; i < namedRoamersProcessList.Length; i++)
             {
-                if (namedRoamersProcessList[i].MainModule.FileVersionInfo.FileMajorPart == NavisVersionNumber)
+                try
                 {
-                    processList.Add(namedRoamersProcessList[i]);
+                    if (namedRoamersProcessList[i].MainModule.FileVersionInfo.FileMajorPart == NavisVersionNumber)
+                    {
+                        processList.Add(namedRoamersProcessList[i]);
+                    }
+                }
+                catch (Exception e) when (e is System.ComponentModel.Win32Exception || e is InvalidOperationException)
+                {
+                    // A process that has exited, or whose modules can't be read, is not counted.
                 }
             }
 
@@ -541,24 +548,23 @@ namespace BelnoTro.Sherlock
         }
 
         /// <summary>
-        /// Appends a RELEASES segment and requests it through a proxy that uses the default
+        /// Appends a RELEASES segment and requests it through the system proxy with the default
         /// credentials. A status other than OK, or any exception, gives false; GetResponse throws
         /// for error statuses, and that exception is logged.
         /// </summary>
         private bool CheckForReleasesFile(Uri uriToCheck)
         {
             var uriBuilder = new UriBuilder(uriToCheck);
-            uriBuilder.Path += "/RELEASES";
+            uriBuilder.Path = uriBuilder.Path.TrimEnd('/') + "/RELEASES";
 
             var request = (HttpWebRequest) WebRequest.Create(uriBuilder.Uri);
-            var proxy = new WebProxy
-            {
-                UseDefaultCredentials = true
-            };
+            var proxy = WebRequest.GetSystemWebProxy();
+            proxy.Credentials = CredentialCache.DefaultCredentials;
             request.Proxy = proxy;
             try
             {
-                return ((HttpWebResponse) request.GetResponse()).StatusCode == HttpStatusCode.OK;
+                using (var response = (HttpWebResponse) request.GetResponse())
+                    return response.StatusCode == HttpStatusCode.OK;
             }
             catch (Exception e)
             {

@@ -67,12 +67,10 @@ namespace BelnoTro.Sherlock
         {
             try
             {
-                // This replaces the process-wide default proxy so the Postmark client goes through
-                // an authenticating proxy.
-                System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy()
-                {
-                    UseDefaultCredentials = true
-                };
+                // The process-wide default proxy is the system proxy with the user's credentials so
+                // the Postmark client goes through an authenticating proxy.
+                System.Net.WebRequest.DefaultWebProxy = System.Net.WebRequest.GetSystemWebProxy();
+                System.Net.WebRequest.DefaultWebProxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
 
                 var client = new PostmarkClient("POSTMARK_SERVER_TOKEN");
 

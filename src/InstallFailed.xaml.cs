@@ -72,9 +72,10 @@ namespace BelnoTro.Sherlock
         {
             try
             {
-                // This replaces the process-wide default proxy before the Postmark client sends
-                // its request.
-                WebRequest.DefaultWebProxy = new WebProxy{UseDefaultCredentials = true};
+                // The process-wide default proxy is the system proxy with the user's credentials
+                // before the Postmark client sends its request.
+                WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
+                WebRequest.DefaultWebProxy.Credentials = CredentialCache.DefaultCredentials;
 
                 var client = new PostmarkClient("POSTMARK_SERVER_TOKEN", 
                     "https://api.postmarkapp.com", 30);

@@ -58,6 +58,19 @@ namespace Sherlock.Tests
                 SetValues("ReleaseLocation", listener.Url + "base");
                 Assert.Equal(listener.Url + "base/beta", Config.ReleaseLocation);
 
+                // The system proxy carries the check for a host that only the proxy reaches.
+                Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1");
+                Environment.SetEnvironmentVariable("http_proxy", listener.Url);
+                try
+                {
+                    SetValues("ReleaseLocation", "http://releases.invalid/base");
+                    Assert.Equal("http://releases.invalid/base/beta", Config.ReleaseLocation);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("http_proxy", null);
+                }
+
                 SetValues("UpdateTrack", "Alpha");
                 Assert.Equal("https://releases.example/sherlock/releases/BelnoTroSherlock2023/", Config.ReleaseLocation);
             }

@@ -81,7 +81,7 @@ namespace Sherlock.Tests
             probe.Start();
             Url = $"http://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/";
             probe.Stop();
-            http.Prefixes.Add(Url);
+            http.Prefixes.Add(Url.Replace("127.0.0.1", "*"));
             http.Start();
             Task.Run(() =>
             {
