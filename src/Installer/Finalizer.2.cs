@@ -14,16 +14,16 @@ namespace BelnoTro.Sherlock.Installer
     public class Finalizer
     {
         private readonly Config Config;
-        private readonly Version CurrentVerison;
+        private readonly Version CurrentVersion;
         private readonly string RootAppDirectory;
         public Finalizer(Version v, UpdateManager mgr, Config config)
         {
             Config = config;
-            CurrentVerison = v;
+            CurrentVersion = v;
             RootAppDirectory = mgr.RootAppDirectory;
             // Matches the folder Squirrel creates per version, e.g. version 1.2.3 gives
             // "app-1.2.3".
-            InstallFolder = Path.Combine(RootAppDirectory, "app-" + CurrentVerison.ToString(3));
+            InstallFolder = Path.Combine(RootAppDirectory, "app-" + CurrentVersion.ToString(3));
         }
 
         public string InstallFolder { get; private set; }
@@ -90,7 +90,7 @@ namespace BelnoTro.Sherlock.Installer
                 using RegistryKey key = Registry.CurrentUser.CreateSubKey(Config.SherlockHkcuYearSpecificRegistryKeyPath);
                 key.SetValue(SherlockYearSpecificRegistryKeyNames.RootAppFolder, RootAppDirectory);
                 key.SetValue(SherlockYearSpecificRegistryKeyNames.InstallFolder, InstallFolder);
-                key.SetValue(SherlockYearSpecificRegistryKeyNames.CurrentVersion, CurrentVerison.ToString(3));
+                key.SetValue(SherlockYearSpecificRegistryKeyNames.CurrentVersion, CurrentVersion.ToString(3));
                 foreach (var item in additionalKeys)
                 {
                     key.SetValue(item.Key, item.Value);

@@ -21,16 +21,16 @@ namespace BelnoTro.Sherlock.Installer
     {
         private readonly Config Config;
 
-        private readonly Version CurrentVerison;
+        private readonly Version CurrentVersion;
         private readonly string RootAppDirectory;
 
         public Finalizer(Version v, UpdateManager mgr, Config config)
         {
             Config = config;
-            CurrentVerison = v;
+            CurrentVersion = v;
             RootAppDirectory = mgr.RootAppDirectory;
 
-            InstallFolder = Path.Combine(RootAppDirectory, "app-" + CurrentVerison.ToString(3));
+            InstallFolder = Path.Combine(RootAppDirectory, "app-" + CurrentVersion.ToString(3));
         }
 
         public string InstallFolder { get; private set; }
@@ -104,7 +104,7 @@ namespace BelnoTro.Sherlock.Installer
                 {
                     key.SetValue("RootAppFolder", RootAppDirectory);
                     key.SetValue("InstallFolder", InstallFolder);
-                    key.SetValue("CurrentVersion", CurrentVerison.ToString(3));
+                    key.SetValue("CurrentVersion", CurrentVersion.ToString(3));
 
                     foreach (var additionalKey in additionalKeys)
                     {
