@@ -54,9 +54,9 @@ namespace BelnoTro.Sherlock
 
             // SpecialFolder.ApplicationData is the current user's roaming folder, so every folder
             // built from it here is per user.
-            var commonAppDataFolder =
+            var roamingAppDataFolder =
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            SherlockYearSpecificAppDataFolder = Path.Combine(commonAppDataFolder, "BelnoTro", "Sherlock" + NavisYear);
+            SherlockYearSpecificAppDataFolder = Path.Combine(roamingAppDataFolder, "BelnoTro", "Sherlock" + NavisYear);
 
             // With Information as the minimum level, the Logger.Debug calls in
             // GetSherlockInstallFolder and CleanOldTempFolders never reach any sink.
@@ -141,7 +141,7 @@ namespace BelnoTro.Sherlock
             } 
             
             
-            NavisPluginsFolder = Path.Combine(commonAppDataFolder, "Autodesk", "ApplicationPlugins");
+            NavisPluginsFolder = Path.Combine(roamingAppDataFolder, "Autodesk", "ApplicationPlugins");
 
             // Path.Combine is used here only to join registry subkey names with backslashes.
             var x64NavisRegPath = Path.Combine("SOFTWARE", "Autodesk", "Navisworks Manage x64", NavisVersionNumberString,
@@ -166,9 +166,9 @@ namespace BelnoTro.Sherlock
                 NavisInstallFolder = navisInstallFolder ?? string.Empty;
             }
 
-            SherlockCommonAppDataFolder = Path.Combine(commonAppDataFolder, "BelnoTro", "Sherlock");
+            SherlockCommonAppDataFolder = Path.Combine(roamingAppDataFolder, "BelnoTro", "Sherlock");
             SherlockBundleFolder = Path.Combine(NavisPluginsFolder, "BelnoTro.Sherlock.bundle");
-            OldAppDataBasedPluginFolderPath = Path.Combine(commonAppDataFolder, "Autodesk Navisworks Manage " + NavisYear,
+            OldAppDataBasedPluginFolderPath = Path.Combine(roamingAppDataFolder, "Autodesk Navisworks Manage " + NavisYear,
                 "Plugins", "BelnoTro.Sherlock");
 
             SherlockBundleContentsFolder = Path.Combine(SherlockBundleFolder, "Contents");
