@@ -25,8 +25,7 @@ namespace BelnoTro.Sherlock
         {
             var entryAssembly = Assembly.GetExecutingAssembly();
             var productNameAttribute = (AssemblyProductAttribute)Attribute.GetCustomAttribute(entryAssembly, typeof(AssemblyProductAttribute), false);
-            string sProductName = productNameAttribute.Product;
-            SherlockProductName = sProductName;
+            SherlockProductName = productNameAttribute.Product;
             SherlockAssemblyVersion = entryAssembly.GetName().Version.ToString();
 
             //get year by substringing product name
@@ -130,8 +129,8 @@ namespace BelnoTro.Sherlock
             NavisPluginsFolder = Path.Combine(roamingPath, @"Autodesk\ApplicationPlugins");
 
             // Path.Combine is used only to join registry key segments with backslashes.
-            var navis64bitRegPath = Path.Combine(("SOFTWARE"), "Autodesk", "Navisworks Manage x64", NavisVersionNumberString, "Location");
-            var navis32bitRegPath = Path.Combine(("SOFTWARE"), "Autodesk", "Navisworks Manage", NavisVersionNumberString, "Location");
+            var navis64bitRegPath = Path.Combine("SOFTWARE", "Autodesk", "Navisworks Manage x64", NavisVersionNumberString, "Location");
+            var navis32bitRegPath = Path.Combine("SOFTWARE", "Autodesk", "Navisworks Manage", NavisVersionNumberString, "Location");
             // try 64 bit then 32 bit
             using (RegistryKey? key = Registry.LocalMachine.OpenSubKey(navis64bitRegPath))
             {
@@ -165,7 +164,7 @@ namespace BelnoTro.Sherlock
             SherlockHkcuCommonRegistryKeyPath = Path.Combine("SOFTWARE", "BelnoTro", "Sherlock");
             SherlockHkcuYearSpecificRegistryKeyPath = Path.Combine("SOFTWARE", "BelnoTro", "Sherlock" + NavisYear);
 
-            //Direcotry.CreateDirectory should be idempotent, if it exists then do nothing, no exception will be thrown.
+            //Directory.CreateDirectory should be idempotent, if it exists then do nothing, no exception will be thrown.
             Directory.CreateDirectory(SherlockCommonAppDataFolder);
             Directory.CreateDirectory(SherlockYearSpecificAppDataFolder);
         }

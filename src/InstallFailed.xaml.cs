@@ -96,8 +96,7 @@ namespace BelnoTro.Sherlock
 
                 // The error text goes into the template as an array of lines, and the entered
                 // email is sent as the user name.
-                var sendResult = await client.SendMessageAsync(message);
-                return sendResult;
+                return await client.SendMessageAsync(message);
 
             }
             catch (Exception exception)
